@@ -935,7 +935,7 @@ public class SimplifiedSentryGun : MonoBehaviour, IFVRDamageable
                 float vel = proj.MuzzleVelocityBase;
                 // The custom velocity applies only to custom projectiles. Catalog rounds always
                 // use the prefab's base velocity.
-                if (!UseAmmoCatalog && CustomMuzzleVelocity > 0) vel = CustomMuzzleVelocity;
+                if (m_cachedProjectilePrefab == CustomProjectilePrefab && CustomMuzzleVelocity > 0) vel = CustomMuzzleVelocity;
 
                 proj.Fire(vel, projGo.transform.forward, null, true);
             }
