@@ -75,6 +75,17 @@ public class SentryTests : SceneTest
         return Engine.Objects.Where(go => go.activeSelf && go.name == name).ToList();
     }
 
+    /// <summary>
+    /// A muzzle effect from the effect table, emitting four particles a shot.
+    /// </summary>
+    private static void AddMuzzleFlash(SimplifiedSentryGun sentry)
+    {
+        GameObject flash = Prefab("Flash");
+        flash.AddComponent<ParticleSystem>();
+        FXM.MuzzleConfigs[(MuzzleEffectEntry)2] = new MuzzleEffectConfig { Prefabs_Highlight = new[] { flash }, NumParticles_Highlight = new[] { 4 } };
+        sentry.MuzzleEffects = new[] { new MuzzleEffect { Entry = (MuzzleEffectEntry)2 } };
+    }
+
     private static float Signed(float degrees)
     {
         return degrees > 180f ? degrees - 360f : degrees;
@@ -144,10 +155,7 @@ public class SentryTests : SceneTest
             s.Muzzles.Add(Child(s.PitchTransform.gameObject, "Muzzle 2", 0.1f, 0f, 0.5f).transform);
             s.CustomCasingPrefab = Prefab("Casing");
             s.CustomCasingPrefab.AddComponent<Rigidbody>();
-            GameObject flash = Prefab("Flash");
-            flash.AddComponent<ParticleSystem>();
-            FXM.MuzzleConfigs[(MuzzleEffectEntry)2] = new MuzzleEffectConfig { Prefabs_Highlight = new[] { flash }, NumParticles_Highlight = new[] { 4 } };
-            s.MuzzleEffects = new[] { new MuzzleEffect { Entry = (MuzzleEffectEntry)2 } };
+            AddMuzzleFlash(s);
             GameObject smoke = Prefab("Smoke");
             smoke.AddComponent<ParticleSystem>();
             s.GasOutEffects = new[] { new FVRFireArm.GasOutEffect { EffectPrefab = smoke, Parent = s.EjectionPort } };
@@ -380,10 +388,7 @@ public class SentryTests : SceneTest
             GameObject debris = Prefab("Debris");
             debris.AddComponent<Rigidbody>();
             s.DestructionDebris.Add(debris);
-            GameObject flash = Prefab("Flash");
-            flash.AddComponent<ParticleSystem>();
-            FXM.MuzzleConfigs[(MuzzleEffectEntry)2] = new MuzzleEffectConfig { Prefabs_Highlight = new[] { flash }, NumParticles_Highlight = new[] { 4 } };
-            s.MuzzleEffects = new[] { new MuzzleEffect { Entry = (MuzzleEffectEntry)2 } };
+            AddMuzzleFlash(s);
         });
         AIEntity hostile = Entity(1, 0f, 0.5f, 10f);
         Frames(1.6f);
