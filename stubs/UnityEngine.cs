@@ -130,7 +130,7 @@ namespace UnityEngine
             T component = new T();
             component.m_gameObject = this;
             m_components.Add(component);
-            if (activeInHierarchy) Engine.Awaken(component);
+            Engine.Awaken(component);
             return component;
         }
 
@@ -406,18 +406,11 @@ namespace UnityEngine
             Call(component, "Awake");
         }
 
+        // The mod destroys only whole objects.
         private static void DestroyNow(Object obj)
         {
-            if (obj.m_destroyed) return;
-            GameObject go = obj as GameObject;
-            Component component = obj as Component;
-            if (go == null)
-            {
-                component.m_destroyed = true;
-                component.gameObject.m_components.Remove(component);
-                if (component.m_awoken) Call(component, "OnDestroy");
-                return;
-            }
+            GameObject go = (GameObject)obj;
+            if (go.m_destroyed) return;
             foreach (Component part in go.GetComponentsInChildren<Component>(true))
             {
                 part.m_destroyed = true;
