@@ -75,6 +75,8 @@ public class AttachableStockFix : MonoBehaviour
     private void CaptureBaseStock()
     {
         if (m_firearm == null) return;
+        // A mounted stock has already put its own state on the gun, so capture waits until it is off.
+        if (HasMountedStockAttachment()) return;
 
         if (OverrideBaseStockPos != null)
         {
@@ -82,8 +84,8 @@ public class AttachableStockFix : MonoBehaviour
         }
         else
         {
-            // Captured only once. If StockPos was already overridden at that moment, that value is
-            // what later gets restored.
+            // Captured only once, with no stock mounted, so a mounted stock's own StockPos is never
+            // taken for the gun's.
             m_savedBaseStockPos = m_firearm.StockPos;
         }
 

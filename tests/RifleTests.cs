@@ -32,6 +32,32 @@ public class RifleTests : SceneTest
     }
 
     [Fact]
+    public void StockFix_OnAStockThatMeetsTheGunMountedNeverGivesTheGunTheStocksOwnPosition()
+    {
+        GameObject stock = new GameObject("Stock");
+        FVRFireArmAttachment attachment = stock.AddComponent<FVRFireArmAttachment>();
+        stock.AddComponent<AttachableStock>().Attachment = attachment;
+        stock.AddComponent<AttachableStockFix>();
+        GameObject root = new GameObject("Rifle");
+        FVRFireArm gun = root.AddComponent<FVRFireArm>();
+        Frames(Dt);
+
+        stock.transform.SetParent(root.transform);
+        attachment.curMount = Child(root, "Mount").AddComponent<FVRFireArmAttachmentMount>();
+        gun.HasActiveShoulderStock = true;
+        gun.StockPos = stock.transform;
+        Frames(Dt);
+        attachment.curMount = null;
+        stock.transform.SetParent(null);
+        gun.HasActiveShoulderStock = false;
+        gun.StockPos = null;
+        Frames(0.1f);
+
+        Assert.False(gun.HasActiveShoulderStock);
+        Assert.Null(gun.StockPos);
+    }
+
+    [Fact]
     public void StockFix_NeverRestoresAGunThatHadNoStockAtCapture()
     {
         GameObject root = new GameObject("Rifle");
