@@ -891,15 +891,12 @@ public class SimplifiedSentryGun : MonoBehaviour, IFVRDamageable
 
     private void ExecuteShot()
     {
-        // With ExplodesOnEmpty false, an empty sentry stays engaged and plays the dry-fire sound
-        // each time a shot comes due.
+        // With ExplodesOnEmpty false, an empty sentry plays the dry-fire sound once when a shot
+        // comes due, then powers down.
         if (CurrentAmmo <= 0)
         {
             if (AudEvent_DryFire != null) SM.PlayGenericSound(AudEvent_DryFire, transform.position);
-            if (ExplodesOnEmpty)
-            {
-                Decommission();
-            }
+            Decommission();
             return;
         }
 
@@ -1005,7 +1002,7 @@ public class SimplifiedSentryGun : MonoBehaviour, IFVRDamageable
 
         // Catalog rounds are spawned whole and switched to their fired state, giving a spent
         // casing.
-        if (UseAmmoCatalog && m_cachedRoundPrefab != null)
+        if (UseAmmoCatalog && m_cachedRoundPrefab != null && m_cachedRoundPrefab != CustomCasingPrefab)
         {
             GameObject casingGo = Instantiate(m_cachedRoundPrefab, EjectionPort.position, EjectionPort.rotation);
             FVRFireArmRound roundComp = casingGo.GetComponent<FVRFireArmRound>();

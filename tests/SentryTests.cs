@@ -460,7 +460,7 @@ public class SentryTests : SceneTest
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public void Empty_DryFiresOrDecommissionsOnItsLastRound(bool explodesOnEmpty)
+    public void Empty_DryFiresOnceThenPowersDownOrDecommissionsOnItsLastRound(bool explodesOnEmpty)
     {
         AudioEvent dryFire = new AudioEvent();
         SimplifiedSentryGun sentry = Build(s =>
@@ -476,8 +476,8 @@ public class SentryTests : SceneTest
         Assert.Single(Live("Bullet"));
         Watch(sentry, hostile, 0.5f);
 
-        Assert.Equal(explodesOnEmpty ? SimplifiedSentryGun.SentryState.Dead : SimplifiedSentryGun.SentryState.Engaging, State(sentry));
-        Assert.Equal(explodesOnEmpty ? 0 : 4, SM.PlayedSounds.Count(e => e == dryFire));
+        Assert.Equal(SimplifiedSentryGun.SentryState.Dead, State(sentry));
+        Assert.Equal(explodesOnEmpty ? 0 : 1, SM.PlayedSounds.Count(e => e == dryFire));
         Assert.Single(Live("Bullet"));
     }
 
