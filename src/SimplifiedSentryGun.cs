@@ -594,7 +594,7 @@ public class SimplifiedSentryGun : MonoBehaviour, IFVRDamageable
 
         if (UseProceduralPitchDeploy && PitchTransform != null)
         {
-            Quaternion poweredUpRot = Quaternion.Euler(0, 0, 0);
+            Quaternion poweredUpRot = Quaternion.identity;
             // The turn rate is the droop angle over the deploy time, so pitch reaches level when
             // progress reaches 1. For example, 45° over 1.5 s gives 30°/s.
             PitchTransform.localRotation = Quaternion.RotateTowards(PitchTransform.localRotation, poweredUpRot, Mathf.Abs(PowerDownPitchAngle) / Mathf.Max(0.01f, DeployDuration) * Time.deltaTime);
