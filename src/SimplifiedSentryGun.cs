@@ -288,7 +288,7 @@ public class SimplifiedSentryGun : MonoBehaviour, IFVRDamageable
     private float m_scanPauseTimer;
     private float m_refireTimer;
     private float m_burstCooldownTimer;
-    private int m_burstsRemaining;
+    private int m_burstShotsRemaining;
     private float m_spoolTimer;
     private float m_currentRotorSpeed;
     private Vector3 m_lastKnownTargetPos;
@@ -696,7 +696,7 @@ public class SimplifiedSentryGun : MonoBehaviour, IFVRDamageable
             m_burstCooldownTimer = 0.0f;
             // Random.Range on ints excludes the upper bound, hence the +1: with 3 and 5 a burst is
             // 3, 4 or 5 shots.
-            m_burstsRemaining = UnityEngine.Random.Range(BurstCountMin, BurstCountMax + 1);
+            m_burstShotsRemaining = UnityEngine.Random.Range(BurstCountMin, BurstCountMax + 1);
             m_spoolTimer = 0.0f;
             if (EnableDebugLogging) Debug.Log("[SimplifiedSentryGun] Lock-on established. Entering Engaging state.");
         }
@@ -773,11 +773,11 @@ public class SimplifiedSentryGun : MonoBehaviour, IFVRDamageable
             {
                 m_refireTimer = 0.0f;
                 ExecuteShot();
-                m_burstsRemaining--;
-                if (m_burstsRemaining <= 0)
+                m_burstShotsRemaining--;
+                if (m_burstShotsRemaining <= 0)
                 {
                     m_burstCooldownTimer = BurstCooldown;
-                    m_burstsRemaining = UnityEngine.Random.Range(BurstCountMin, BurstCountMax + 1);
+                    m_burstShotsRemaining = UnityEngine.Random.Range(BurstCountMin, BurstCountMax + 1);
                 }
             }
         }
